@@ -1,0 +1,120 @@
+using System;
+using System.IO;
+
+namespace tosfsr
+{
+    class Program
+    {
+        public static string bytearrtostr(byte[] btarr, int index)
+        {
+            string str = "";
+            for(; index < btarr.Length; index++)
+            {
+                if(btarr[index] == 0x00)
+                    break;
+                str += (char)btarr[index];
+            }
+            return str;
+        }
+        
+        private static string outputpath(string folder, string name)
+        {
+            string basePath = Path.GetFullPath(folder + "\\");
+            string fullPath = Path.GetFullPath(folder + "\\" + name.Replace("/", "$@DIRECTORY@$"));
+            if (fullPath.Length <= basePath.Length || !fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
+                return null;
+            return fullPath;
+        }
+
+        static void Main(string[] args)
+        {
+            if (args.Length != 2)
+            {
+                Console.WriteLine("Not enough arguments.");
+                Environment.Exit(0);
+            }
+            byte[] file = File.ReadAllBytes(args[0]);
+            byte[] header = new byte[512]; // Header
+            byte[] bitmap = new byte[1024 * 256]; // Bitmap, can have at most 1024 files
+            byte[] allfiles = new byte[(file.Length / 512 - 513) * 512];
+            for (int i = 0; i < 512; i++)
+                header[i] = file[i];
+            for (int i = 0; i < 1024 * 256; i++)
+                bitmap[i] = file[512 + i];
+            for (int i = 0; i < (file.Length / 512 - 513) * 512; i++)
+                allfiles[i] = file[512 + 512 * 1024 + i];
+
+            string[] filenames = new string[bitmap.Length / 256];
+            ulong[] indexes = new ulong[bitmap.Length / 256];
+
+            for(int i = 0; i < 1024 * 256; i += 256)
+            {
+                if(bitmap[i] == 0x01)
+                {
+                    indexes[i / 256] = BitConverter.ToUInt64(bitmap, i + 1);
+                    filenames[i / 256] = bytearrtostr(bitmap, i + 1 + 8);
+                }
+            }
+
+            ulong a = 0;
+            for (int i = 0; i < filenames.Length; i++)
+            {
+                a = indexes[i];
+                if (a != 0 && filenames[i] != null)
+                {
+                    Console.WriteLine(filenames[i] + "\t\t\t\tat: " + indexes[i]);
+                    int length = 0;
+                    while(a != 0)
+                    {
+                        ushort nextLength = BitConverter.ToUInt16(allfiles, (int)(a * 512 - 512 - 512 * 1024) + 1);
+                        ulong nextIndex = BitConverter.ToUInt64(allfiles, (int)(a * 512 - 512 - 512 * 1024) + 3);
+                        if(nextIndex == 0)
+                            length += nextLength;
+                        else 
+                            length += 501;
+                        a = nextIndex;
+                    }
+                    byte[] file1 = new byte[length];
+                    Console.WriteLine(length);
+                    a = indexes[i];
+                    ulong j = 0;
+                    while(a != 0)
+                    {
+                        ushort nextLength = BitConverter.ToUInt16(allfiles, (int)(a * 512 - 512 - 512 * 1024) + 1);
+                        ulong nextIndex = BitConverter.ToUInt64(allfiles, (int)(a * 512 - 512 - 512 * 1024) + 3);
+                        if(nextIndex != 0)
+                        {
+                            for (ulong f = 0; f < 501; f++)
+                                file1[j + f] = (byte)allfiles[(a - 1 - 512) * 512 + f + 1 + 1 + 9];
+                            j += 501;
+                        }   
+                        else 
+                        {
+                            for(ushort b = 0; b < nextLength; b++)
+                                file1[j + b] = (byte)allfiles[(a - 1 - 512) * 512 + b + 1 + 1 + 9];
+                            j += nextLength;
+                        }
+                        a = nextIndex;
+                    }
+                    string outPath = outputpath(args[1], filenames[i]);
+                    if (outPath == null)
+                    {
+                        Console.WriteLine("Skipping " + filenames[i] + ": outside of target folder.");
+                        continue;
+                    }
+                    File.WriteAllBytes(outPath, file1);
+                } else if (filenames[i] != null)
+                {
+                    Console.WriteLine(filenames[i]);
+                    string outPath = outputpath(args[1], filenames[i]);
+                    if (outPath == null)
+                    {
+                        Console.WriteLine("Skipping " + filenames[i] + ": outside of target folder.");
+                        continue;
+                    }
+                    File.Create(outPath);
+                }
+            }
+        }
+    }
+}
