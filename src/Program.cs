@@ -19,8 +19,8 @@ namespace tosfsr
         
         private static string outputpath(string folder, string name)
         {
-            string basePath = Path.GetFullPath(folder + "\\");
-            string fullPath = Path.GetFullPath(folder + "\\" + name.Replace("/", "$@DIRECTORY@$"));
+            string basePath = Path.GetFullPath(folder + Path.DirectorySeparatorChar);
+            string fullPath = Path.GetFullPath(folder + Path.DirectorySeparatorChar + name.Replace("/", "$@DIRECTORY@$"));
             if (fullPath.Length <= basePath.Length || !fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
                 return null;
             return fullPath;
@@ -42,7 +42,7 @@ namespace tosfsr
             for (int i = 0; i < 1024 * 256; i++)
                 bitmap[i] = file[512 + i];
             for (int i = 0; i < (file.Length / 512 - 513) * 512; i++)
-                allfiles[i] = file[512 + 512 * 1024 + i];
+                allfiles[i] = file[512 + 1024 * 256 + i];
 
             string[] filenames = new string[bitmap.Length / 256];
             ulong[] indexes = new ulong[bitmap.Length / 256];
@@ -66,8 +66,8 @@ namespace tosfsr
                     int length = 0;
                     while(a != 0)
                     {
-                        ushort nextLength = BitConverter.ToUInt16(allfiles, (int)(a * 512 - 512 - 512 * 1024) + 1);
-                        ulong nextIndex = BitConverter.ToUInt64(allfiles, (int)(a * 512 - 512 - 512 * 1024) + 3);
+                        ushort nextLength = BitConverter.ToUInt16(allfiles, (int)(a * 512 - 512 - 1024 * 256) + 1);
+                        ulong nextIndex = BitConverter.ToUInt64(allfiles, (int)(a * 512 - 512 - 1024 * 256) + 3);
                         if(nextIndex == 0)
                             length += nextLength;
                         else 
@@ -80,8 +80,8 @@ namespace tosfsr
                     ulong j = 0;
                     while(a != 0)
                     {
-                        ushort nextLength = BitConverter.ToUInt16(allfiles, (int)(a * 512 - 512 - 512 * 1024) + 1);
-                        ulong nextIndex = BitConverter.ToUInt64(allfiles, (int)(a * 512 - 512 - 512 * 1024) + 3);
+                        ushort nextLength = BitConverter.ToUInt16(allfiles, (int)(a * 512 - 512 - 1024 * 256) + 1);
+                        ulong nextIndex = BitConverter.ToUInt64(allfiles, (int)(a * 512 - 512 - 1024 * 256) + 3);
                         if(nextIndex != 0)
                         {
                             for (ulong f = 0; f < 501; f++)
