@@ -112,7 +112,7 @@ namespace tosfsr
                         Console.WriteLine("Skipping " + filenames[i] + ": outside of target folder.");
                         continue;
                     }
-                    File.Create(outPath);
+                    File.Create(outPath).Dispose();
                 }
             }
         }
