@@ -35,66 +35,66 @@ namespace tosfsr
             }
             byte[] file = File.ReadAllBytes(args[0]);
             byte[] header = new byte[512]; // Header
-            byte[] bitmap = new byte[1024 * 256]; // Bitmap, can have at most 1024 files
+            byte[] entries = new byte[1024 * 256]; // Entries, can have at most 1024 files
             byte[] allfiles = new byte[(file.Length / 512 - 513) * 512];
             for (int i = 0; i < 512; i++)
                 header[i] = file[i];
             for (int i = 0; i < 1024 * 256; i++)
-                bitmap[i] = file[512 + i];
+                entries[i] = file[512 + i];
             for (int i = 0; i < (file.Length / 512 - 513) * 512; i++)
                 allfiles[i] = file[512 + 1024 * 256 + i];
 
-            string[] filenames = new string[bitmap.Length / 256];
-            ulong[] indexes = new ulong[bitmap.Length / 256];
+            string[] filenames = new string[entries.Length / 256];
+            ulong[] indexes = new ulong[entries.Length / 256];
 
             for(int i = 0; i < 1024 * 256; i += 256)
             {
-                if(bitmap[i] == 0x01)
+                if(entries[i] == 0x01)
                 {
-                    indexes[i / 256] = BitConverter.ToUInt64(bitmap, i + 1);
-                    filenames[i / 256] = bytearrtostr(bitmap, i + 1 + 8);
+                    indexes[i / 256] = BitConverter.ToUInt64(entries, i + 1);
+                    filenames[i / 256] = bytearrtostr(entries, i + 1 + 8);
                 }
             }
 
-            ulong a = 0;
+            ulong block = 0;
             for (int i = 0; i < filenames.Length; i++)
             {
-                a = indexes[i];
-                if (a != 0 && filenames[i] != null)
+                block = indexes[i];
+                if (block != 0 && filenames[i] != null)
                 {
                     Console.WriteLine(filenames[i] + "\t\t\t\tat: " + indexes[i]);
                     int length = 0;
-                    while(a != 0)
+                    while(block != 0)
                     {
-                        ushort nextLength = BitConverter.ToUInt16(allfiles, (int)(a * 512 - 512 - 1024 * 256) + 1);
-                        ulong nextIndex = BitConverter.ToUInt64(allfiles, (int)(a * 512 - 512 - 1024 * 256) + 3);
+                        ushort usedLength = BitConverter.ToUInt16(allfiles, (int)(block * 512 - 512 - 1024 * 256) + 1);
+                        ulong nextIndex = BitConverter.ToUInt64(allfiles, (int)(block * 512 - 512 - 1024 * 256) + 3);
                         if(nextIndex == 0)
-                            length += nextLength;
+                            length += usedLength;
                         else 
                             length += 501;
-                        a = nextIndex;
+                        block = nextIndex;
                     }
-                    byte[] file1 = new byte[length];
+                    byte[] data = new byte[length];
                     Console.WriteLine(length);
-                    a = indexes[i];
+                    block = indexes[i];
                     ulong j = 0;
-                    while(a != 0)
+                    while(block != 0)
                     {
-                        ushort nextLength = BitConverter.ToUInt16(allfiles, (int)(a * 512 - 512 - 1024 * 256) + 1);
-                        ulong nextIndex = BitConverter.ToUInt64(allfiles, (int)(a * 512 - 512 - 1024 * 256) + 3);
+                        ushort usedLength = BitConverter.ToUInt16(allfiles, (int)(block * 512 - 512 - 1024 * 256) + 1);
+                        ulong nextIndex = BitConverter.ToUInt64(allfiles, (int)(block * 512 - 512 - 1024 * 256) + 3);
                         if(nextIndex != 0)
                         {
                             for (ulong f = 0; f < 501; f++)
-                                file1[j + f] = (byte)allfiles[(a - 1 - 512) * 512 + f + 1 + 1 + 9];
+                                data[j + f] = (byte)allfiles[(block - 1 - 512) * 512 + f + 1 + 1 + 9];
                             j += 501;
                         }   
                         else 
                         {
-                            for(ushort b = 0; b < nextLength; b++)
-                                file1[j + b] = (byte)allfiles[(a - 1 - 512) * 512 + b + 1 + 1 + 9];
-                            j += nextLength;
+                            for(ushort b = 0; b < usedLength; b++)
+                                data[j + b] = (byte)allfiles[(block - 1 - 512) * 512 + b + 1 + 1 + 9];
+                            j += usedLength;
                         }
-                        a = nextIndex;
+                        block = nextIndex;
                     }
                     string outPath = outputpath(args[1], filenames[i]);
                     if (outPath == null)
@@ -102,7 +102,7 @@ namespace tosfsr
                         Console.WriteLine("Skipping " + filenames[i] + ": outside of target folder.");
                         continue;
                     }
-                    File.WriteAllBytes(outPath, file1);
+                    File.WriteAllBytes(outPath, data);
                 } else if (filenames[i] != null)
                 {
                     Console.WriteLine(filenames[i]);
