@@ -85,13 +85,13 @@ namespace tosfsr
                         if(nextIndex != 0)
                         {
                             for (ulong f = 0; f < 501; f++)
-                                data[j + f] = (byte)allfiles[(block - 1 - 512) * 512 + f + 1 + 1 + 9];
+                                data[j + f] = allfiles[(block - 1 - 512) * 512 + f + 11];
                             j += 501;
                         }   
                         else 
                         {
                             for(ushort b = 0; b < usedLength; b++)
-                                data[j + b] = (byte)allfiles[(block - 1 - 512) * 512 + b + 1 + 1 + 9];
+                                data[j + b] = allfiles[(block - 1 - 512) * 512 + b + 11];
                             j += usedLength;
                         }
                         block = nextIndex;
